@@ -185,7 +185,7 @@ namespace SPListUtility {
 
                                 using (SQLiteDataReader reader2 = cmd2.ExecuteReader()) {
                                     // 対応する番組がある場合は、開始時間を終了時間に設定する
-                                    if (reader2.HasRows) {
+                                    if (reader2.Read()) {
                                         string row2Id = (string)reader2["id"];
                                         // The start time is parsed from the same id positions as
                                         // in SetSPStruct. The next show's start becomes this

@@ -130,10 +130,11 @@ namespace splisti
                     using (var reader = command.ExecuteReader())
                     {
                         comboBoxOnAir.Items.Clear();
+                        reader.Read();
                         genre = reader["genre"].ToString();
                         subgenre = reader["subgenre"].ToString();
                         dict.Clear();
-                        while (reader.Read())
+                        do
                         {
                             var start = new DateTime((long)reader["start"]);
                             var end = new DateTime((long)reader["end"]);
@@ -143,7 +144,7 @@ namespace splisti
                             var itemname = string.Format("{0:D4}年{1:D2}月{2:D2}日({3}) {4:D2}時{5:D2}分～{6:D2}時{7:D2}分", start.Year, start.Month, start.Day, weekday, start.Hour, start.Minute, end.Hour, end.Minute);
                             dict[itemname] = (string)reader["id"];
                             comboBoxOnAir.Items.Add(itemname);
-                        }
+                        } while (reader.Read());
                     }
                 }
                 // Selecting the first airing raises comboBoxOnAir_SelectedIndexChanged, which
@@ -200,6 +201,7 @@ namespace splisti
 
                 using (var reader = command.ExecuteReader())
                 {
+                    reader.Read();
                     genre = reader["genre"].ToString();
                     subgenre = reader["subgenre"].ToString();
                     using (var command1 = mem.CreateCommand())
@@ -246,6 +248,7 @@ namespace splisti
                 command.Parameters.AddWithValue("$id", id);
                 using (var reader = command.ExecuteReader())
                 {
+                    reader.Read();
                     title = (string)reader["title"];
                     number = (string)reader["number"];
                     start = (long)reader["start"];
