@@ -40,7 +40,7 @@ namespace splisti
         private TabControl tabControl;
         private HelpProvider helpProvider;
         private ComboBox comboBoxTitle;
-        private Button buttonReGet;
+        private Button buttonOukoku;
         private Dictionary<string, string> dict = new Dictionary<string, string>();
         private bool bFirst = true;
 
@@ -75,13 +75,13 @@ namespace splisti
             if (Settings.Default.IsLargeFont)
             {
                 comboBoxTitle.Font = textBoxSummary.Font = comboBoxOnAir.Font = new Font("MS UI Gothic", 14.25f, FontStyle.Regular, GraphicsUnit.Point, 128);
-                buttonReserve.Font = buttonCancel.Font = buttonReGet.Font = new Font("MS UI Gothic", 12, FontStyle.Regular, GraphicsUnit.Point, 128);
+                buttonReserve.Font = buttonCancel.Font = buttonOukoku.Font = new Font("MS UI Gothic", 12, FontStyle.Regular, GraphicsUnit.Point, 128);
             }
             if (Settings.Default.IsHighContrast)
             {
                 BackColor = tabPage1.BackColor = Color.Black;
-                comboBoxTitle.BackColor = textBoxSummary.BackColor = comboBoxOnAir.BackColor = buttonReserve.BackColor = buttonCancel.BackColor = buttonReGet.BackColor = Color.Black;
-                comboBoxTitle.ForeColor = textBoxSummary.ForeColor = comboBoxOnAir.ForeColor = buttonReserve.ForeColor = buttonCancel.ForeColor = buttonReGet.ForeColor = Color.Yellow;
+                comboBoxTitle.BackColor = textBoxSummary.BackColor = comboBoxOnAir.BackColor = buttonReserve.BackColor = buttonCancel.BackColor = buttonOukoku.BackColor = Color.Black;
+                comboBoxTitle.ForeColor = textBoxSummary.ForeColor = comboBoxOnAir.ForeColor = buttonReserve.ForeColor = buttonCancel.ForeColor = buttonOukoku.ForeColor = Color.Yellow;
                 labelTitle.ForeColor = labelOnAir.ForeColor = labelSummary.ForeColor = Color.LightGray;
             }
         }
@@ -310,7 +310,7 @@ namespace splisti
             this.comboBoxTitle = new System.Windows.Forms.ComboBox();
             this.tabControl = new System.Windows.Forms.TabControl();
             this.helpProvider = new System.Windows.Forms.HelpProvider();
-            this.buttonReGet = new System.Windows.Forms.Button();
+            this.buttonOukoku = new System.Windows.Forms.Button();
             this.tabPage1.SuspendLayout();
             this.tabControl.SuspendLayout();
             this.SuspendLayout();
@@ -323,7 +323,7 @@ namespace splisti
             this.buttonReserve.TabIndex = 6;
             this.buttonReserve.Text = "予約";
             this.buttonReserve.UseVisualStyleBackColor = true;
-            this.buttonReserve.Click += new System.EventHandler(this.button1_Click);
+            this.buttonReserve.Click += new System.EventHandler(this.buttonReserve_Click);
             // 
             // buttonCancel
             // 
@@ -420,15 +420,15 @@ namespace splisti
             this.tabControl.Size = new System.Drawing.Size(492, 313);
             this.tabControl.TabIndex = 8;
             // 
-            // buttonReGet
+            // buttonOukoku
             // 
-            this.buttonReGet.Location = new System.Drawing.Point(12, 335);
-            this.buttonReGet.Name = "buttonReGet";
-            this.buttonReGet.Size = new System.Drawing.Size(124, 25);
-            this.buttonReGet.TabIndex = 9;
-            this.buttonReGet.Text = "テレビ王国へ";
-            this.buttonReGet.UseVisualStyleBackColor = true;
-            this.buttonReGet.Click += new System.EventHandler(this.buttonOukoku_Click);
+            this.buttonOukoku.Location = new System.Drawing.Point(12, 335);
+            this.buttonOukoku.Name = "buttonReGet";
+            this.buttonOukoku.Size = new System.Drawing.Size(124, 25);
+            this.buttonOukoku.TabIndex = 9;
+            this.buttonOukoku.Text = "テレビ王国へ";
+            this.buttonOukoku.UseVisualStyleBackColor = true;
+            this.buttonOukoku.Click += new System.EventHandler(this.buttonOukoku_Click);
             // 
             // Form5
             // 
@@ -436,7 +436,7 @@ namespace splisti
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.CancelButton = this.buttonCancel;
             this.ClientSize = new System.Drawing.Size(516, 370);
-            this.Controls.Add(this.buttonReGet);
+            this.Controls.Add(this.buttonOukoku);
             this.Controls.Add(this.tabControl);
             this.Controls.Add(this.buttonCancel);
             this.Controls.Add(this.buttonReserve);
@@ -454,7 +454,7 @@ namespace splisti
 
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void buttonReserve_Click(object sender, EventArgs e)
         {
             // The same temporary file name is reused and overwritten on every reservation.
             var tvpiFile = Path.GetTempPath() + "\\splisti.tvpi";
@@ -520,14 +520,14 @@ namespace splisti
 
         private void buttonOukoku_Click(object sender, EventArgs e)
         {
-            string u;
+            string url;
             // The setting selects one of two prefixes put before the selected airing's id to build
             // the programme page address.
             if (Settings.Default.IsSPList)
-                u = "http://tv.so-net.ne.jp/schedule/400" + dict[comboBoxOnAir.Text] + ".action";
+                url = "http://tv.so-net.ne.jp/schedule/400" + dict[comboBoxOnAir.Text] + ".action";
             else
-                u = "http://tv.so-net.ne.jp/schedule/500" + dict[comboBoxOnAir.Text] + ".action";
-            Process.Start(u);
+                url = "http://tv.so-net.ne.jp/schedule/500" + dict[comboBoxOnAir.Text] + ".action";
+            Process.Start(url);
         }
     }
 }
