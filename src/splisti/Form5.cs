@@ -96,7 +96,6 @@ namespace splisti
         /// </summary>
         private string GetSummary()
         {
-            string result;
             using (var command = mem.CreateCommand())
             {
                 command.Parameters.Clear();
@@ -107,9 +106,8 @@ namespace splisti
                 using (var reader = command.ExecuteReader())
                 {
                     reader.Read();
-                    result = (string)reader["summary"];
+                    return (string)reader["summary"];
                 }
-                return result;
             }
         }
 
