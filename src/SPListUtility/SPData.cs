@@ -276,7 +276,7 @@ namespace SPListUtility {
 
         // title から number を切り離す
         private static void SplitTitle(string ch, ref string title, ref string number) {
-            title = AjustTitle(ch, title);
+            title = AdjustTitle(ch, title);
             int w = title.IndexOf("#");
             // A '#' at position 0 is not split off. The whole text then stays as the title and the
             // number stays empty.
@@ -290,7 +290,7 @@ namespace SPListUtility {
         /// Per-channel rewrites move the episode marker to the end so SplitTitle can cut at '#'.
         /// Channels not listed pass through unchanged.
         /// </summary>
-        private static string AjustTitle(string ch, string title) {
+        private static string AdjustTitle(string ch, string title) {
             switch (ch) {
                 case "718": // 日本映画専門
                     // A run of digits, '#' or '-' found in the title is moved to its end.
@@ -350,7 +350,7 @@ namespace SPListUtility {
             buffer = buffer.Replace("&nbsp;", " ");
             buffer = buffer.Replace("&lt;", "＜");
             buffer = buffer.Replace("&gt;", "＞");
-            buffer = Regex.Replace(buffer, "[０-９Ａ-Ｚａ-ｚ]", new MatchEvaluator(RegexMatchEvaluator));
+            buffer = Regex.Replace(buffer, "[０-９Ａ-Ｚａ-ｚ]", new MatchEvaluator(ToHalfWidth));
             // All newlines are removed, then one is added before each table, so every programme
             // ends up on a single line.
             buffer = Regex.Replace(buffer, "\r|\n|\t", "");
@@ -367,7 +367,7 @@ namespace SPListUtility {
         }
 
         // buffer の英数字を全角から半角にする
-        private static string RegexMatchEvaluator(Match m) {
+        private static string ToHalfWidth(Match m) {
             // Subtracts the full-width '０' code point and adds the ASCII '0'. For example, '５'
             // becomes '5'.
             return ((char)('0' + (m.Value[0] - '０'))).ToString();
